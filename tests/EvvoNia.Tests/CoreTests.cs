@@ -50,7 +50,7 @@ namespace EvvoNia.Tests
 
         public Task<IShellySocket> ConnectAsync(string host, CancellationToken token) { return Task.FromResult<IShellySocket>(this); }
         public Task SendAsync(string message, CancellationToken token) { Sent.Enqueue(message); return Task.CompletedTask; }
-        public async Task<string> ReceiveAsync(CancellationToken token) { return await Incoming.Reader.ReadAsync(token); }
+        public async Task<string> ReceiveAsync(CancellationToken token) { return await Incoming.Reader.WaitToReadAsync(token) ? await Incoming.Reader.ReadAsync(token) : null; }
         public void Dispose() { }
     }
 
@@ -180,7 +180,8 @@ namespace EvvoNia.Tests
         public void Socket_PushStatusEventsAndRpcAuth()
         {
             FakeSocket socket = new FakeSocket();
-            ShellyController c = Start(new FakeHttp(), socket, "dev-a");
+            FakeHttp http = new FakeHttp();
+            ShellyController c = Start(http, socket, "dev-a");
             c.Password = "secret";
             ShellyDevice d = c.Devices.Single();
             List<ShellyInputEvent> events = new List<ShellyInputEvent>();
@@ -200,6 +201,9 @@ namespace EvvoNia.Tests
             socket.Incoming.Writer.TryWrite("{\"method\":\"NotifyEvent\",\"params\":{\"events\":[{\"component\":\"input:0\",\"event\":\"single_push\"},{\"component\":\"switch:1\",\"event\":\"x\"}]}}");
             WaitUntil(() => events.Count == 1);
             Assert.Equal("single_push", events[0].EventName);
+            // The peer closing the socket leads straight to a full read, not after the push check.
+            socket.Incoming.Writer.Complete();
+            WaitUntil(() => http.Paths.Count(p => p == "/shelly") == 2, 3);
             c.Dispose();
         }
 

@@ -508,9 +508,10 @@ namespace EvvoNia.Shelly.Core
                 }
                 finally
                 {
-                    // Cancelling the linked source stops the watchdog. Push is reset so listeners
-                    // learn the session is no longer on push.
+                    // Cancelling the linked source and waking the session stops the watchdog. Push
+                    // is reset so listeners learn the session is no longer on push.
                     linked.Cancel();
+                    s.Wake();
                     s.Socket = null;
 
                     if (s.Device.Push)
