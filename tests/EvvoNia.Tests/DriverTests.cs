@@ -191,7 +191,9 @@ namespace EvvoNia.Tests
             string relay = Tile(driver, "Sala Switch 1");
             CoreTests.WaitUntil(() => "Desligado".Equals(Prop(driver, relay, "tileStatus")));
             Assert.Equal("Ligar", Prop(driver, relay, "labelOn"));
-            Run(driver, "proc-1", "setLanguage", "en");
+            // The UI sets the language property, which runs setLanguage.
+            driver.ExecuteCommand("proc-1", "extension:setPropertyValue", new Dictionary<string, DriverEntityValue>
+                { { "propertyId", new DriverEntityValue("language") }, { "value", new DriverEntityValue("en") } });
             Assert.Equal("en", Prop(driver, "proc-1", "language"));
             Assert.Equal("On", Prop(driver, relay, "labelOn"));
             Assert.Equal("Off", Prop(driver, relay, "tileStatus"));

@@ -74,6 +74,7 @@ namespace EvvoNia.Shelly.CrestronDriver
             AddProperty(this, "licenseValid", DynamicDefinitions.Flag(e => IsLicensed));
             AddProperty(this, "language", DynamicDefinitions.Selector("Language", Languages, e => Strings.Language));
             AddCommand(this, "setLanguage", DynamicDefinitions.Setter("setLanguage", SetLanguage));
+            AddCommand(this, "extension:setPropertyValue", new ExtensionSetPropertyValueExecutor(GetCommand, resources.Logger));
             AddCommand(this, "chooseLanguage", DynamicDefinitions.ChoiceCommand("chooseLanguage", "Language", "Language", Languages, SetLanguage));
             AddCommand(this, "refresh", DynamicDefinitions.Command("refresh", "Refresh", true, () => Controller.Refresh()));
             AddCommand(this, "checkLicense", DynamicDefinitions.Command("checkLicense", "Check License", true, () => _license.CheckNow()));
