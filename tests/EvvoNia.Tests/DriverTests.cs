@@ -10,6 +10,8 @@ using System.Text;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK;
 using Crestron.SimplSharp.CrestronDataStore;
+using EvvoNia.Crestron.Licensing;
+using EvvoNia.Shelly.Core;
 using EvvoNia.Shelly.CrestronDriver;
 using ShellyStandIn;
 using Xunit;
@@ -198,6 +200,28 @@ namespace EvvoNia.Tests
             Assert.Equal("On", Prop(driver, relay, "labelOn"));
             Assert.Equal("Off", Prop(driver, relay, "tileStatus"));
             Assert.StartsWith("Trial", (string)Prop(driver, "proc-1", "licenseText"));
+        }
+    
+        [Fact]
+        public void SettingsStore_SplitsLongListsUnderShortKeys()
+        {
+            Assert.Equal(CDS_ERROR.CDS_SUCCESS, CrestronDataStoreStatic.InitCrestronDataStore());
+            SettingsStore settings = new SettingsStore(CrestronDataStoreLicenseStore.TryCreate(null), "an instance id", null);
+            List<ShellyDevice> devices = Enumerable.Range(0, 30).Select(i => new ShellyDevice("10.0.0." + i) { Mac = "aabbcc0000" + i.ToString("x2"), Name = "Device " + i }).ToList();
+            settings.SaveDevices(devices);
+            Assert.Equal(devices.Select(d => d.Signature), new SettingsStore(CrestronDataStoreLicenseStore.TryCreate(null), "an instance id", null).LoadDevices().Select(d => d.Signature));
+            Assert.Empty(new SettingsStore(new MemoryLicenseStore(), "other", null).LoadDevices());
+        }
+
+        [Theory]
+        [InlineData(2.5, 2)]
+        [InlineData(3.5, 4)]
+        [InlineData("7", 7)]
+        [InlineData("x", 5)]
+        [InlineData(true, 5)]
+        public void ConfigValues_ReadInt(object value, int expected)
+        {
+            Assert.Equal(expected, ConfigValues.ReadInt(new DriverEntityValue(value), 5));
         }
     }
 }
