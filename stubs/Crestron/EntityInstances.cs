@@ -120,17 +120,26 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
         }
     }
 
-    /// <summary>Command <c>extension:doCommand</c>: runs the command named by the argument
-    /// <c>command</c> with the remaining arguments.</summary>
-    public sealed class ExtensionDoCommandExecutor : CommandInstance
+    /// <summary>A UI way in: finds the entity's commands through its GetCommand.</summary>
+    public abstract class ExtensionExecutor : CommandInstance
     {
-        private readonly Func<string, CommandInstance> _getCommand;
-        private readonly DriverLogger _logger;
+        protected readonly Func<string, CommandInstance> _getCommand;
+        protected readonly DriverLogger _logger;
 
-        public ExtensionDoCommandExecutor(Func<string, CommandInstance> getCommand, DriverLogger logger)
+        protected ExtensionExecutor(Func<string, CommandInstance> getCommand, DriverLogger logger)
         {
             _getCommand = getCommand;
             _logger = logger;
+        }
+    }
+
+    /// <summary>Command <c>extension:doCommand</c>: runs the command named by the argument
+    /// <c>command</c> with the remaining arguments.</summary>
+    public sealed class ExtensionDoCommandExecutor : ExtensionExecutor
+    {
+        public ExtensionDoCommandExecutor(Func<string, CommandInstance> getCommand, DriverLogger logger)
+            : base(getCommand, logger)
+        {
         }
 
         internal override void Execute(object instance, IDictionary<string, DriverEntityValue> arguments,
@@ -143,15 +152,11 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
 
     /// <summary>Command <c>extension:setPropertyValue</c>: property <c>propertyId</c> is set by
     /// running command <c>set</c> + propertyId (first letter upper-cased) with <c>value</c>.</summary>
-    public sealed class ExtensionSetPropertyValueExecutor : CommandInstance
+    public sealed class ExtensionSetPropertyValueExecutor : ExtensionExecutor
     {
-        private readonly Func<string, CommandInstance> _getCommand;
-        private readonly DriverLogger _logger;
-
         public ExtensionSetPropertyValueExecutor(Func<string, CommandInstance> getCommand, DriverLogger logger)
+            : base(getCommand, logger)
         {
-            _getCommand = getCommand;
-            _logger = logger;
         }
 
         internal override void Execute(object instance, IDictionary<string, DriverEntityValue> arguments,
