@@ -152,9 +152,10 @@ namespace EvvoNia.Shelly.CrestronDriver
                     {
                         ShellyComponent component = c;
                         bool cover = c.Kind == ComponentKind.Cover;
-                        wanted[ChildId(device.Mac, c.Key)] = () => cover
-                            ? (ShellyChildEntity)new ShellyCoverEntity(ChildId(device.Mac, component.Key), device.Mac, component, this, _resources, _args.DataDirectory)
-                            : new ShellyLightEntity(ChildId(device.Mac, component.Key), device.Mac, component, this, _resources, _args.DataDirectory);
+                        string id = ChildId(device.Mac, c.Key);
+                        wanted[id] = () => cover
+                            ? (ShellyChildEntity)new ShellyCoverEntity(id, device.Mac, component, this, _resources, _args.DataDirectory)
+                            : new ShellyLightEntity(id, device.Mac, component, this, _resources, _args.DataDirectory);
                         managed.Add(new PlatformManagedDevice(cover ? DeviceUxCategory.Shade : DeviceUxCategory.Light,
                             ChildName(device, c.Kind, c.Id), "Shelly", device.Model, device.Mac + "/" + c.Key));
                     }
