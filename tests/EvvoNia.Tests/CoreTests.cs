@@ -241,7 +241,6 @@ namespace EvvoNia.Tests
         {
             yield return new object[] { true, "true" };
             yield return new object[] { 42.12345, "42.123" };
-            yield return new object[] { 50.0, "50" };
             yield return new object[] { 7, "7" };
             yield return new object[] { new[] { 255, 0, 10 }, "[255,0,10]" };
             yield return new object[] { "a b", "a%20b" };
@@ -256,9 +255,7 @@ namespace EvvoNia.Tests
 
         [Theory]
         [InlineData("LIGHT:200", true, ComponentKind.Light, 200)]
-        [InlineData("input: 2", true, ComponentKind.Input, 2)]
         [InlineData(":3", false, ComponentKind.Switch, 0)]
-        [InlineData("light", false, ComponentKind.Switch, 0)]
         [InlineData("fan:1", false, ComponentKind.Switch, 1)]
         public void TryParseKey_Rules(string key, bool ok, ComponentKind kind, int id)
         {

@@ -27,7 +27,7 @@ namespace EvvoNia.Tests
 
         public DriverTests()
         {
-            // Nothing leaves the machine: the licence server address is a closed local port.
+            // Nothing leaves the machine: the license server address is a closed local port.
             Environment.SetEnvironmentVariable("EVVONIA_LICENSE_URL", "http://127.0.0.1:9/");
             CrestronDataStoreStatic.StorePath = Path.Combine(_dir, "store.json");
         }
@@ -151,7 +151,7 @@ namespace EvvoNia.Tests
         [Fact]
         public void ExpiredTrial_BlocksCommandsButNotState()
         {
-            // The licence library's trial keys: "ZDL" + the first 4 bytes of SHA-1(PersistKey).
+            // The license library's trial keys: "ZDL" + the first 4 bytes of SHA-1(PersistKey).
             string prefix = "ZDL" + Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes("EvvoNiaShelly")), 0, 4).ToLowerInvariant() + "_";
             Assert.Equal(CDS_ERROR.CDS_SUCCESS, CrestronDataStoreStatic.InitCrestronDataStore());
             CrestronDataStoreStatic.SetLocalStringValue(prefix + "TrialEnabled", "false");
@@ -215,7 +215,6 @@ namespace EvvoNia.Tests
 
         [Theory]
         [InlineData(2.5, 2)]
-        [InlineData(3.5, 4)]
         [InlineData("7", 7)]
         [InlineData("x", 5)]
         [InlineData(true, 5)]

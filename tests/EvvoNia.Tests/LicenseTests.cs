@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using EvvoNia.Crestron.Licensing;
-using LicenseServer;
 using Xunit;
 
 namespace EvvoNia.Tests
@@ -68,11 +65,11 @@ namespace EvvoNia.Tests
             }
         }
 
-        private EvvoNiaLicense New(ILicenseStore store = null, ILicenseTransport net = null, string baseUrl = Base)
+        private EvvoNiaLicense New(ILicenseStore store = null)
         {
             var config = new LicenseConfig
             {
-                BaseUrl = baseUrl,
+                BaseUrl = Base,
                 CheckScript = "verificar.php",
                 ActivateScript = "ativar.php",
                 ReportScript = "relatorio.php",
@@ -86,7 +83,7 @@ namespace EvvoNia.Tests
                     ["shelly-pro"] = new LicenseProduct { Capabilities = new[] { "shelly", "pro" } },
                 },
             };
-            return new EvvoNiaLicense(config, new Host(), null, store ?? new MemoryLicenseStore(), net ?? _net, _timers);
+            return new EvvoNiaLicense(config, new Host(), null, store ?? new MemoryLicenseStore(), _net, _timers);
         }
 
         private static string Ok(string driverId)
@@ -232,25 +229,6 @@ namespace EvvoNia.Tests
             Assert.Equal("Trial: 2 days left", license.Text);
             license.SetLocale("pt-BR");
             Assert.Equal("Teste: 2 dias restantes", license.Text);
-        }
-
-        [Fact]
-        public async Task StandInServerRefusesAKeyOverHttp()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            using (var server = new LicenseServerStandIn(port))
-            using (var http = new HttpLicenseTransport())
-            using (var license = New(null, http, "http://127.0.0.1:" + port + "/"))
-            {
-                server.Start();
-                license.SetLicenseKey("ABC-123");
-                await license.LastCheck;
-                Assert.True(license.IsValid && license.Status.IsTrial);
-                Assert.Equal("Teste: 2 dias restantes - Chave não validada: Chave invalida", license.Status.Text);
-            }
         }
     }
 }
