@@ -36,12 +36,7 @@ namespace Crestron.DeviceDrivers.SDK
     public sealed class DriverManifest
     {
         public string DriverName { get; internal set; }
-        public string Manufacturer { get; internal set; }
-        public string Model { get; internal set; }
         public string Version { get; internal set; }
-
-        /// <summary>Ids of the configuration items, in manifest order.</summary>
-        public IReadOnlyList<string> ConfigurationItemIds { get; internal set; }
     }
 
     /// <summary>The manifest and the loggers of a driver.</summary>
@@ -52,7 +47,7 @@ namespace Crestron.DeviceDrivers.SDK
         public DriverLogger InitLogger { get; } = new DriverLogger();
 
         /// <summary>Reads the manifest embedded in <paramref name="entryPointType"/>'s assembly:
-        /// JSON {"driverName","manufacturer","model","version","configuration":[{"id",...}]}.</summary>
+        /// JSON {"driverName","version",...}.</summary>
         public static DriverImplementationResources FromCreationArgs(DriverControllerCreationArgs args,
             Type entryPointType, string manifestResourceName)
         {
@@ -70,11 +65,7 @@ namespace Crestron.DeviceDrivers.SDK
                         Manifest = new DriverManifest
                         {
                             DriverName = root.GetProperty("driverName").GetString(),
-                            Manufacturer = root.GetProperty("manufacturer").GetString(),
-                            Model = root.GetProperty("model").GetString(),
-                            Version = root.GetProperty("version").GetString(),
-                            ConfigurationItemIds = root.GetProperty("configuration").EnumerateArray()
-                                .Select(item => item.GetProperty("id").GetString()).ToList()
+                            Version = root.GetProperty("version").GetString()
                         }
                     };
                 }

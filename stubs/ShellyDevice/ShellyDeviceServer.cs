@@ -100,11 +100,9 @@ namespace ShellyStandIn
             lock (_gate)
             {
                 Component c = Get("input", input);
-                double ts = Ts();
                 Notify("NotifyEvent", new Dictionary<string, object>
                 {
-                    ["ts"] = ts,
-                    ["events"] = new List<object> { new Dictionary<string, object> { ["component"] = c.Key, ["id"] = c.Id, ["event"] = eventName, ["ts"] = ts } }
+                    ["events"] = new List<object> { new Dictionary<string, object> { ["component"] = c.Key, ["event"] = eventName } }
                 });
             }
         }
@@ -168,17 +166,17 @@ namespace ShellyStandIn
         {
             Dictionary<string, object> before = c.Status();
             mutate(c);
-            Dictionary<string, object> diff = new Dictionary<string, object> { ["id"] = c.Id };
+            Dictionary<string, object> diff = new Dictionary<string, object>();
             foreach (KeyValuePair<string, object> kv in c.Status())
                 if (Json(kv.Value) != Json(before[kv.Key])) diff[kv.Key] = kv.Value;
-            if (diff.Count > 1) Notify("NotifyStatus", new Dictionary<string, object> { ["ts"] = Ts(), [c.Key] = diff });
+            if (diff.Count > 0) Notify("NotifyStatus", new Dictionary<string, object> { [c.Key] = diff });
         }
 
         /// <summary>Queues a notification to every subscribed socket (caller holds _gate).</summary>
         private void Notify(string method, Dictionary<string, object> parameters)
         {
             foreach (Peer p in _peers.Where(x => x.Subscribed))
-                p.Send(Json(new Dictionary<string, object> { ["src"] = _id, ["dst"] = p.Src, ["method"] = method, ["params"] = parameters }));
+                p.Send(Json(new Dictionary<string, object> { ["method"] = method, ["params"] = parameters }));
         }
 
         private void MoveCovers()
@@ -196,11 +194,6 @@ namespace ShellyStandIn
                         if (x.Pos == target) x.Halt();
                     });
             }
-        }
-
-        private static double Ts()
-        {
-            return Math.Round(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0, 2);
         }
 
         private static string Json(object value)
@@ -333,15 +326,12 @@ namespace ShellyStandIn
                 using (JsonDocument doc = JsonDocument.Parse(text))
                 {
                     JsonElement root = doc.RootElement, e;
-                    string src = root.TryGetProperty("src", out e) && e.ValueKind == JsonValueKind.String ? e.GetString() : null;
                     string method = root.TryGetProperty("method", out e) && e.ValueKind == JsonValueKind.String ? e.GetString() : string.Empty;
                     reply["id"] = root.TryGetProperty("id", out e) ? e.Clone() : (object)null;
-                    reply["src"] = _id;
-                    reply["dst"] = src;
                     if (_password != null && !(root.TryGetProperty("auth", out e) && CheckRpcAuth(e)))
                     {
                         reply["error"] = new Dictionary<string, object> { ["code"] = 401, ["message"] = Json(new Dictionary<string, object>
-                            { ["auth_type"] = "digest", ["nonce"] = NewNonce(), ["nc"] = 1, ["realm"] = _id, ["algorithm"] = "SHA-256" }) };
+                            { ["nonce"] = NewNonce(), ["nc"] = 1, ["realm"] = _id }) };
                     }
                     else
                     {
@@ -363,7 +353,7 @@ namespace ShellyStandIn
                     {
                         peer.Send(Json(reply));
                         // A socket that made a successful request gets the pushes from now on.
-                        if (ok) { peer.Src = src; peer.Subscribed = true; }
+                        if (ok) peer.Subscribed = true;
                     }
                 }
             }
@@ -379,7 +369,6 @@ namespace ShellyStandIn
 
             public WebSocket Socket { get; }
             public Channel<string> Queue { get; } = Channel.CreateUnbounded<string>();
-            public string Src { get; set; }
             public bool Subscribed { get; set; }
 
             public void Send(string text) { Queue.Writer.TryWrite(text); }

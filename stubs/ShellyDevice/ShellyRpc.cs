@@ -37,14 +37,8 @@ namespace ShellyStandIn
             {
                 bool output = kind == "switch" || kind == "light" || kind == "rgb" || kind == "rgbw";
                 if (action == "GetStatus") return Find(kind, p).Status();
-                if (output && action == "Set") return Set(Find(kind, p), p);
-                if (output && action == "Toggle")
-                {
-                    Component c = Find(kind, p);
-                    bool was = c.Output;
-                    Change(c, x => x.Output = !was);
-                    return new Dictionary<string, object> { ["was_on"] = was };
-                }
+                if (output && action == "Set") { Set(Find(kind, p), p); return null; }
+                if (output && action == "Toggle") { Change(Find(kind, p), x => x.Output = !x.Output); return null; }
                 if (kind == "cover")
                 {
                     switch (action)
@@ -64,7 +58,7 @@ namespace ShellyStandIn
             throw new RpcException(404, 404, "No handler for " + method);
         }
 
-        private Dictionary<string, object> Set(Component c, Dictionary<string, string> p)
+        private void Set(Component c, Dictionary<string, string> p)
         {
             bool? on = Bool(p, "on");
             double? brightness = Num(p, "brightness");
@@ -72,7 +66,6 @@ namespace ShellyStandIn
             int[] rgb = Rgb(p);
             Num(p, "transition_duration");  // accepted; changes apply at once
             if (c.Kind == "switch" && on == null) throw Invalid("Missing required argument 'on'!");
-            bool was = c.Output;
             Change(c, x =>
             {
                 if (on != null) x.Output = on.Value;
@@ -80,7 +73,6 @@ namespace ShellyStandIn
                 if (rgb != null && x.Rgb != null) x.Rgb = rgb;
                 if (white != null && x.Kind == "rgbw") x.White = Math.Max(0, Math.Min(255, white.Value));
             });
-            return new Dictionary<string, object> { ["was_on"] = was };
         }
 
         /// <summary>Starts a cover towards a target; it moves on the mover timer.</summary>
@@ -99,8 +91,7 @@ namespace ShellyStandIn
             return new Dictionary<string, object>
             {
                 ["id"] = _id, ["mac"] = _mac, ["model"] = "S" + _app.ToUpperInvariant() + "-STANDIN", ["gen"] = 2,
-                ["fw_id"] = "20240101-000000/1.0.0-standin", ["ver"] = "1.0.0", ["app"] = _app,
-                ["auth_en"] = _password != null, ["auth_domain"] = _password != null ? _id : null, ["name"] = _name
+                ["ver"] = "1.0.0", ["app"] = _app, ["auth_en"] = _password != null, ["name"] = _name
             };
         }
 
@@ -109,13 +100,13 @@ namespace ShellyStandIn
             Dictionary<string, object> config = new Dictionary<string, object>();
             foreach (Component c in _components)
             {
-                Dictionary<string, object> o = new Dictionary<string, object> { ["id"] = c.Id, ["name"] = null };
+                Dictionary<string, object> o = new Dictionary<string, object> { ["name"] = null };
                 if (c.Kind == "input") o["type"] = c.Type;
                 config[c.Key] = o;
             }
             config["sys"] = new Dictionary<string, object>
             {
-                ["device"] = new Dictionary<string, object> { ["name"] = _name, ["mac"] = _mac, ["fw_id"] = "20240101-000000/1.0.0-standin" }
+                ["device"] = new Dictionary<string, object> { ["name"] = _name }
             };
             return config;
         }
@@ -124,8 +115,7 @@ namespace ShellyStandIn
         {
             Dictionary<string, object> status = new Dictionary<string, object>
             {
-                ["sys"] = new Dictionary<string, object> { ["mac"] = _mac, ["restart_required"] = false, ["uptime"] = (long)_clock.Elapsed.TotalSeconds },
-                ["wifi"] = new Dictionary<string, object> { ["sta_ip"] = "127.0.0.1", ["status"] = "got ip", ["ssid"] = "stand-in", ["rssi"] = -55 }
+                ["wifi"] = new Dictionary<string, object> { ["rssi"] = -55 }
             };
             foreach (Component c in _components) status[c.Key] = c.Status();
             return status;
@@ -227,7 +217,7 @@ namespace ShellyStandIn
 
             public Dictionary<string, object> Status()
             {
-                Dictionary<string, object> s = new Dictionary<string, object> { ["id"] = Id };
+                Dictionary<string, object> s = new Dictionary<string, object>();
                 switch (Kind)
                 {
                     case "switch":
@@ -252,7 +242,6 @@ namespace ShellyStandIn
                         break;
                     case "temperature":
                         s["tC"] = Math.Round(TempC, 1);
-                        s["tF"] = Math.Round(TempC * 9 / 5 + 32, 1);
                         break;
                     case "humidity":
                         s["rh"] = Math.Round(Rh, 1);
