@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Stand-in for a Crestron processor with Shelly devices on its LAN: builds the host example and the
-# stand-ins, starts the licence server and three devices on 127.0.0.1 (free ports), then runs the
+# stand-ins, starts the license server and three devices on 127.0.0.1 (free ports), then runs the
 # host with the driver on this terminal. Poke a device: echo "press 0 single_push" > $RUN/<name>.in
 set -euo pipefail
 cd "$(dirname "$0")/../.."

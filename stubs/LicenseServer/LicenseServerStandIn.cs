@@ -1,4 +1,4 @@
-// Stand-in for the licence server: on 127.0.0.1 it refuses every key on the check
+// Stand-in for the license server: on 127.0.0.1 it refuses every key on the check
 // (verificar.php) and activate (ativar.php) scripts and acknowledges reports (relatorio.php).
 using System;
 using System.Net;
@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 
 namespace LicenseServer
 {
-    /// <summary>Licence server that always refuses, in the LicenseAnswer JSON format.</summary>
+    /// <summary>License server that always refuses, in the LicenseAnswer JSON format.</summary>
     public sealed class LicenseServerStandIn : IDisposable
     {
         /// <summary>The refusal sent for every key.</summary>

@@ -5,7 +5,7 @@ using System.Text.Json;
 
 namespace EvvoNia.Crestron.Licensing
 {
-    /// <summary>What the server's answer means for the licence.</summary>
+    /// <summary>What the server's answer means for the license.</summary>
     public enum LicenseVerdict
     {
         /// <summary>Licensed.</summary>
@@ -22,17 +22,17 @@ namespace EvvoNia.Crestron.Licensing
     }
 
     /// <summary>
-    /// The licence server's answer to the check and activate scripts: HTTP 200 with one JSON
+    /// The license server's answer to the check and activate scripts: HTTP 200 with one JSON
     /// object, for example
     /// <c>{"status":"ok","text":"","driver_id":"shelly","type":"INSTANCE","target":"INSTANCE:x","global":false,"update":""}</c>.
     /// <list type="bullet">
     /// <item><c>status</c> (required): "ok" licensed; "revoked" the key was withdrawn; "activate"
-    /// the key needs activation here, so the activate script is called with the licence code;
+    /// the key needs activation here, so the activate script is called with the license code;
     /// any other value (the stand-in sends "refused") is a refusal, verdict Unknown.</item>
     /// <item><c>text</c>: the server's message ("Erro: ..." refusals are shortened for display).</item>
-    /// <item><c>driver_id</c>, <c>type</c> (INSTANCE, GLOBAL, ...), <c>target</c>: what the licence
+    /// <item><c>driver_id</c>, <c>type</c> (INSTANCE, GLOBAL, ...), <c>target</c>: what the license
     /// covers; an "ok" needs a configured driver id unless type is GLOBAL or <c>global</c> is true.</item>
-    /// <item><c>update</c>: detail text shown when the licence turns on.</item>
+    /// <item><c>update</c>: detail text shown when the license turns on.</item>
     /// </list>
     /// An answer that is not like this is Unknown and not well formed, with Problem "network"
     /// (no answer), "http" (status not 200), "empty", "invalid" (not a JSON object) or

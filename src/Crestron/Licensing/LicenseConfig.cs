@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace EvvoNia.Crestron.Licensing
 {
     /// <summary>
-    /// Settings of one licensed driver: the licence server, the persistence key, the trial and
+    /// Settings of one licensed driver: the license server, the persistence key, the trial and
     /// the products whose driver ids the server may answer with.
     /// </summary>
     public sealed class LicenseConfig
@@ -36,7 +36,7 @@ namespace EvvoNia.Crestron.Licensing
         /// <summary>Products by the driver id the server answers with.</summary>
         public IDictionary<string, LicenseProduct> Products { get; set; } = new Dictionary<string, LicenseProduct>(StringComparer.Ordinal);
 
-        /// <summary>Throws when the licence could not work with these settings.</summary>
+        /// <summary>Throws when the license could not work with these settings.</summary>
         public void Validate()
         {
             if (string.IsNullOrWhiteSpace(BaseUrl)) throw new ArgumentException("LicenseConfig.BaseUrl is required.");
@@ -50,7 +50,7 @@ namespace EvvoNia.Crestron.Licensing
         }
     }
 
-    /// <summary>One licensable product: its key and the capabilities a licence for it grants.</summary>
+    /// <summary>One licensable product: its key and the capabilities a license for it grants.</summary>
     public sealed class LicenseProduct
     {
         /// <summary>Product key shown in the status; empty means the driver id.</summary>
@@ -60,7 +60,7 @@ namespace EvvoNia.Crestron.Licensing
         public string[] Capabilities { get; set; } = new string[0];
     }
 
-    /// <summary>What the licence needs to know about the processor; the driver implements it.</summary>
+    /// <summary>What the license needs to know about the processor; the driver implements it.</summary>
     public interface ILicenseHost
     {
         string InstanceId { get; }
@@ -74,7 +74,7 @@ namespace EvvoNia.Crestron.Licensing
         string ProjectName { get; }
     }
 
-    /// <summary>Snapshot of the licence state, as StatusChanged and Status hand it out.</summary>
+    /// <summary>Snapshot of the license state, as StatusChanged and Status hand it out.</summary>
     public sealed class LicenseStatus
     {
         public bool IsValid { get; set; }

@@ -3,7 +3,7 @@ using System;
 namespace EvvoNia.Crestron.Licensing
 {
     /// <summary>
-    /// Texts of the licence status in one language. Pieces ending in ": " or starting with
+    /// Texts of the license status in one language. Pieces ending in ": " or starting with
     /// "; " are joined with a reason, a number or a version by EvvoNiaLicense.
     /// </summary>
     public sealed class LicenseMessages

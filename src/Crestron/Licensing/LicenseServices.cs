@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 
 namespace EvvoNia.Crestron.Licensing
 {
-    /// <summary>Result of one GET to the licence server.</summary>
+    /// <summary>Result of one GET to the license server.</summary>
     public sealed class LicenseHttpResponse
     {
         /// <summary>HTTP status; 0 when no answer came.</summary>
@@ -18,13 +18,13 @@ namespace EvvoNia.Crestron.Licensing
         public string Error { get; set; }
     }
 
-    /// <summary>How the licence reaches its server.</summary>
+    /// <summary>How the license reaches its server.</summary>
     public interface ILicenseTransport
     {
         Task<LicenseHttpResponse> GetAsync(string url, CancellationToken token);
     }
 
-    /// <summary>Licence requests over HttpClient; failures come back in LicenseHttpResponse.Error.</summary>
+    /// <summary>License requests over HttpClient; failures come back in LicenseHttpResponse.Error.</summary>
     public sealed class HttpLicenseTransport : ILicenseTransport, IDisposable
     {
         private readonly HttpClient _client = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
@@ -51,7 +51,7 @@ namespace EvvoNia.Crestron.Licensing
         }
     }
 
-    /// <summary>Named timers of the licence; starting a name again replaces its timer.</summary>
+    /// <summary>Named timers of the license; starting a name again replaces its timer.</summary>
     public interface ILicenseScheduler : IDisposable
     {
         void Start(string name, TimeSpan interval, bool repeat, Action callback);
@@ -92,7 +92,7 @@ namespace EvvoNia.Crestron.Licensing
             lock (_timers)
             {
                 // A stopped or replaced timer does not run; a one-shot timer ends here. The
-                // callback runs outside the lock, since it takes the licence's own lock.
+                // callback runs outside the lock, since it takes the license's own lock.
                 if (!_timers.TryGetValue(name, out var current) || current != timer) return;
                 if (!repeat) { _timers.Remove(name); timer.Dispose(); }
             }

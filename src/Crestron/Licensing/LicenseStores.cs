@@ -4,7 +4,7 @@ using Crestron.SimplSharp.CrestronDataStore;
 
 namespace EvvoNia.Crestron.Licensing
 {
-    /// <summary>Small key/value persistence of the licence (keys up to 32 characters).</summary>
+    /// <summary>Small key/value persistence of the license (keys up to 32 characters).</summary>
     public interface ILicenseStore
     {
         /// <summary>The stored value, or null when the key is absent.</summary>
@@ -29,7 +29,7 @@ namespace EvvoNia.Crestron.Licensing
         }
     }
 
-    /// <summary>Wraps a store so that its failures are logged and never reach the licence.</summary>
+    /// <summary>Wraps a store so that its failures are logged and never reach the license.</summary>
     public sealed class SafeLicenseStore : ILicenseStore
     {
         private readonly ILicenseStore _inner;

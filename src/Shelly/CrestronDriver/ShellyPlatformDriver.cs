@@ -12,13 +12,13 @@ using EvvoNia.Shelly.Core;
 namespace EvvoNia.Shelly.CrestronDriver
 {
     /// <summary>
-    /// The platform entity and the start of the driver: creates the store, the licence and the
+    /// The platform entity and the start of the driver: creates the store, the license and the
     /// device controller, applies the configuration and keeps one child tile per device, output
     /// and cover.
     /// </summary>
     internal sealed class ShellyPlatformDriver : ReflectedAttributeDriverEntity, ILicenseHost
     {
-        /// <summary>Capability that the product's licence (or the trial) grants.</summary>
+        /// <summary>Capability that the product's license (or the trial) grants.</summary>
         internal const string Capability = "shelly";
         internal const string DefaultLicenseUrl = "https://licencas.evvonia.example/api/";
 
