@@ -182,6 +182,16 @@ namespace EvvoNia.Tests
             DriverController second = Driver(a);
             Assert.Equal(3, second.ControllerIds.Count);
             Assert.Equal(false, Prop(second, Tile(second, "Sala Switch 1"), "onlineIndicator:isOnline"));
+
+            // Back with an input it did not have: the device tile announces its new events.
+            string sala = Tile(second, "Sala");
+            ConcurrentQueue<string> changed = new ConcurrentQueue<string>();
+            second.DefinitionChanged += changed.Enqueue;
+            ShellyDeviceServer back = new ShellyDeviceServer(int.Parse(a.Split(':')[1]), "Pro2", "Sala", "switch:0,input:0=button");
+            _owned.Add(back);
+            back.Start();
+            Run(second, "proc-1", "refresh");
+            CoreTests.WaitUntil(() => changed.Contains(sala));
         }
 
         [Fact]

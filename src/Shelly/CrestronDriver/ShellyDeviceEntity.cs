@@ -19,8 +19,7 @@ namespace EvvoNia.Shelly.CrestronDriver
         private readonly Dictionary<int, bool?> _inputStates = new Dictionary<int, bool?>();
         private readonly Dictionary<int, string> _lastEvents = new Dictionary<int, string>();
         /// <summary>
-        /// Empty key plus no events marks the first build. A device with no eligible inputs also
-        /// yields an empty key and adds nothing.
+        /// A device with no eligible inputs yields an empty key and adds nothing.
         /// </summary>
         private string _definitionsKey = string.Empty;
 
@@ -290,9 +289,6 @@ namespace EvvoNia.Shelly.CrestronDriver
             {
                 return;
             }
-            // The constructor call has no previous key and no events, so it does not raise a
-            // definition change.
-            bool wasSent = _definitionsKey.Length > 0 || _events.Count > 0;  // not the first time
             _definitionsKey = key;
 
             // Removal and re-adding happen under DefinitionLock so no half-built event set is
@@ -322,9 +318,8 @@ namespace EvvoNia.Shelly.CrestronDriver
                     }
                 }
             }
-            // The change is announced only after Start and only when a set of events was built
-            // before.
-            if (wasSent && Started)
+            // The change is announced only after Start, even when no events were built before.
+            if (Started)
             {
                 RaiseDefinitionChangedEvent();   // only after the driver is active
             }
