@@ -22,6 +22,7 @@ namespace EvvoNia.Shelly.CrestronDriver
         private readonly Timer _positionTimer;
         private double _position;            // 0 closed, 100 open
         private double? _pendingPosition;
+        private readonly object _pendingLock = new object();   // guards _pendingPosition and its flush
         private bool _isOpen;
         private bool _hasPosition;
         private string _tileIcon;
@@ -119,7 +120,7 @@ namespace EvvoNia.Shelly.CrestronDriver
             value = Math.Max(0, Math.Min(100, Math.Round(value)));
             // Set before the position is written so ReadState keeps the optimistic value until the
             // flush.
-            _pendingPosition = value;
+            lock (_pendingLock) _pendingPosition = value;
             _position = value;
             Notify("position", value);        // optimistic
             // Each call restarts the one-shot delay, so a value is sent only after 400 ms without
@@ -131,8 +132,11 @@ namespace EvvoNia.Shelly.CrestronDriver
         {
             // Open, close and stop discard a queued slider move so it cannot run after them, even
             // when blocked.
-            _pendingPosition = null;
-            _positionTimer.Change(Timeout.Infinite, Timeout.Infinite);
+            lock (_pendingLock)
+            {
+                _pendingPosition = null;
+                _positionTimer.Change(Timeout.Infinite, Timeout.Infinite);
+            }
             if (Blocked())
             {
                 ApplyStatus();
@@ -143,15 +147,18 @@ namespace EvvoNia.Shelly.CrestronDriver
 
         private void FlushPosition()
         {
-            // Copied and cleared before sending; a SetPosition arriving meanwhile queues a fresh
-            // value.
-            double? pending = _pendingPosition;
-            if (pending == null)
+            // Copied, cleared and sent under the lock; a SetPosition arriving meanwhile queues a
+            // fresh value.
+            lock (_pendingLock)
             {
-                return;
+                double? pending = _pendingPosition;
+                if (pending == null)
+                {
+                    return;
+                }
+                _pendingPosition = null;
+                Run(Controller.CoverGoTo(Mac, Id, (int)pending.Value));
             }
-            _pendingPosition = null;
-            Run(Controller.CoverGoTo(Mac, Id, (int)pending.Value));
         }
 
         #endregion

@@ -26,6 +26,7 @@ namespace EvvoNia.Shelly.CrestronDriver
         private double _white;
         private double? _pendingLevel;
         private double? _pendingWhite;
+        private readonly object _pendingLock = new object();   // guards the pending values and their flushes
         private bool _isOn;
         private string _tileIcon = "icLightsOffRegular";
         private string _detail = string.Empty;
@@ -102,7 +103,7 @@ namespace EvvoNia.Shelly.CrestronDriver
                 if (value > 0) TurnOn(); else TurnOff();
                 return;
             }
-            _pendingLevel = value;
+            lock (_pendingLock) _pendingLevel = value;
             Publish(value);
             // Every call restarts the 250 ms timer, so only the last value within a burst of
             // slider moves is sent. Publish above updates the tile at once, before the device
@@ -118,7 +119,7 @@ namespace EvvoNia.Shelly.CrestronDriver
             if (Kind != ComponentKind.Rgbw) return;
             if (Blocked()) { ApplyStatus(); return; }
             value = Math.Max(0, Math.Min(100, Math.Round(value)));
-            _pendingWhite = value;
+            lock (_pendingLock) _pendingWhite = value;
             _white = value;
             Notify("white", value);
             _whiteTimer.Change(Debounce, Timeout.InfiniteTimeSpan);
@@ -310,27 +311,36 @@ namespace EvvoNia.Shelly.CrestronDriver
         {
             // Only the level debounce is cancelled. A pending white change still goes out on its
             // own timer.
-            _pendingLevel = null;
-            _levelTimer.Change(Timeout.Infinite, Timeout.Infinite);
+            lock (_pendingLock)
+            {
+                _pendingLevel = null;
+                _levelTimer.Change(Timeout.Infinite, Timeout.Infinite);
+            }
         }
 
         private void FlushLevel()
         {
             // This runs on a timer thread. Clearing the pending value before sending lets status
-            // updates drive the level again.
-            var level = _pendingLevel;
-            if (level == null) return;
-            _pendingLevel = null;
-            Run(Controller.SetLevel(Mac, Kind, Id, (int)level.Value, null));
+            // updates drive the level again; the lock keeps a cancel from slipping in between.
+            lock (_pendingLock)
+            {
+                var level = _pendingLevel;
+                if (level == null) return;
+                _pendingLevel = null;
+                Run(Controller.SetLevel(Mac, Kind, Id, (int)level.Value, null));
+            }
         }
 
         private void FlushWhite()
         {
-            var white = _pendingWhite;
-            if (white == null) return;
-            _pendingWhite = null;
-            // Percent back to 0..255, e.g. 50 → round(127.5) = 128.
-            Run(Controller.SetColor(Mac, Kind, Id, null, (int)Math.Round(white.Value * 255 / 100d)));
+            lock (_pendingLock)
+            {
+                var white = _pendingWhite;
+                if (white == null) return;
+                _pendingWhite = null;
+                // Percent back to 0..255, e.g. 50 → round(127.5) = 128.
+                Run(Controller.SetColor(Mac, Kind, Id, null, (int)Math.Round(white.Value * 255 / 100d)));
+            }
         }
 
         public override void Dispose()
