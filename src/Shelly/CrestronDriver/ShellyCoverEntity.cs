@@ -120,7 +120,10 @@ namespace EvvoNia.Shelly.CrestronDriver
             value = Math.Max(0, Math.Min(100, Math.Round(value)));
             // Set before the position is written so ReadState keeps the optimistic value until the
             // flush.
-            lock (_pendingLock) _pendingPosition = value;
+            lock (_pendingLock)
+            {
+                _pendingPosition = value;
+            }
             _position = value;
             Notify("position", value);        // optimistic
             // Each call restarts the one-shot delay, so a value is sent only after 400 ms without
