@@ -334,22 +334,14 @@ namespace EvvoNia.Shelly.Core
                 return false;
             }
 
-            var identity = s.Device;
-            bool identityLocked = false;
             string before;
             bool isGen2;
-            try
+            lock (s.Device)
             {
-                System.Threading.Monitor.Enter(identity, ref identityLocked);
-
                 // The signature is taken before the info and config are applied and compared after
                 // both. A change coming from either one counts as an identity change.
                 before = s.Device.Signature;
                 isGen2 = ShellyParser.ApplyDeviceInfo(s.Device, ShellyParser.ParseObject(info.Body));
-            }
-            finally
-            {
-                if (identityLocked) System.Threading.Monitor.Exit(identity);
             }
             if (!isGen2)
             {
@@ -360,32 +352,18 @@ namespace EvvoNia.Shelly.Core
             var config = await RpcAsync(s, "Shelly.GetConfig", null, token).ConfigureAwait(false);
             // No SetError here: RpcAsync has already recorded why the call failed.
             if (config == null) return false;
-            identity = s.Device;
-            identityLocked = false;
-            try
+            lock (s.Device)
             {
-                System.Threading.Monitor.Enter(identity, ref identityLocked);
                 ShellyParser.ApplyConfig(s.Device, config);
-            }
-            finally
-            {
-                if (identityLocked) System.Threading.Monitor.Exit(identity);
             }
 
             var status = await RpcAsync(s, "Shelly.GetStatus", null, token).ConfigureAwait(false);
             if (status == null) return false;
 
             bool identityChanged;
-            identity = s.Device;
-            identityLocked = false;
-            try
+            lock (s.Device)
             {
-                System.Threading.Monitor.Enter(identity, ref identityLocked);
                 identityChanged = !string.Equals(before, s.Device.Signature, StringComparison.Ordinal);
-            }
-            finally
-            {
-                if (identityLocked) System.Threading.Monitor.Exit(identity);
             }
 
             if (identityChanged)

@@ -54,9 +54,8 @@ namespace EvvoNia.Shelly.CrestronDriver
         public static void Register(Action<string, PropertyInstance> addProperty, Func<Strings> strings)
         {
             var meta = new DriverEntityPropertyMetadata(false, true, false);
-            foreach (var id in Strings.LabelIds)
+            foreach (var labelId in Strings.LabelIds)
             {
-                var labelId = id;
                 var def = DriverEntityPropertyDefinition.Create(DriverEntityValueType.String, default);
                 // The current strings are resolved on every read, so the text follows a language
                 // change. NotifyAll pushes the new values out.
