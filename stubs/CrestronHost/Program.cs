@@ -113,9 +113,9 @@ namespace CrestronHost
         {
             bool flag;
             double number;
-            if (bool.TryParse(text, out flag)) return new DriverEntityValue((object)flag);
+            if (bool.TryParse(text, out flag)) return new DriverEntityValue(flag);
             if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out number)) return new DriverEntityValue(number);
-            return new DriverEntityValue((object)text);
+            return new DriverEntityValue(text);
         }
 
         private static void Report(DriverEntityCommandResult result)
