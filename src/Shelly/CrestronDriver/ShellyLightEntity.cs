@@ -196,19 +196,19 @@ namespace EvvoNia.Shelly.CrestronDriver
 
         [EntityCommand(Id = "colorWarm", FriendlyName = "Color Warm")]
         [EntityCommandMetadata(Programmable = true)]
-        public void ColorWarm() => SendColor(Warm, Kind == ComponentKind.Rgbw ? 0 : (int?)null);
+        public void ColorWarm() => SendColor(Warm, Kind == ComponentKind.Rgbw ? 0 : null);
 
         [EntityCommand(Id = "colorRed", FriendlyName = "Color Red")]
         [EntityCommandMetadata(Programmable = true)]
-        public void ColorRed() => SendColor(Red, Kind == ComponentKind.Rgbw ? 0 : (int?)null);
+        public void ColorRed() => SendColor(Red, Kind == ComponentKind.Rgbw ? 0 : null);
 
         [EntityCommand(Id = "colorGreen", FriendlyName = "Color Green")]
         [EntityCommandMetadata(Programmable = true)]
-        public void ColorGreen() => SendColor(Green, Kind == ComponentKind.Rgbw ? 0 : (int?)null);
+        public void ColorGreen() => SendColor(Green, Kind == ComponentKind.Rgbw ? 0 : null);
 
         [EntityCommand(Id = "colorBlue", FriendlyName = "Color Blue")]
         [EntityCommandMetadata(Programmable = true)]
-        public void ColorBlue() => SendColor(Blue, Kind == ComponentKind.Rgbw ? 0 : (int?)null);
+        public void ColorBlue() => SendColor(Blue, Kind == ComponentKind.Rgbw ? 0 : null);
 
         private void SendColor(int[] rgb, int? white)
         {

@@ -143,19 +143,17 @@ namespace EvvoNia.Shelly.CrestronDriver
                 // The wanted tiles: the device, each output and each cover of every known device.
                 Dictionary<string, Func<ShellyChildEntity>> wanted = new Dictionary<string, Func<ShellyChildEntity>>(StringComparer.Ordinal);
                 List<PlatformManagedDevice> managed = new List<PlatformManagedDevice>();
-                foreach (ShellyDevice d in Controller.Devices.Where(x => x.Known))
+                foreach (ShellyDevice device in Controller.Devices.Where(x => x.Known))
                 {
-                    ShellyDevice device = d;
                     wanted[device.Mac] = () => new ShellyDeviceEntity(device.Mac, device, this, _resources, _args.DataDirectory);
                     managed.Add(new PlatformManagedDevice(DeviceUxCategory.Other, device.DisplayName, "Shelly", device.Model, device.Mac));
                     foreach (ShellyComponent c in device.Components.Where(x => x.IsOutput || x.Kind == ComponentKind.Cover))
                     {
-                        ShellyComponent component = c;
                         bool cover = c.Kind == ComponentKind.Cover;
                         string id = ChildId(device.Mac, c.Key);
                         wanted[id] = () => cover
-                            ? (ShellyChildEntity)new ShellyCoverEntity(id, device.Mac, component, this, _resources, _args.DataDirectory)
-                            : new ShellyLightEntity(id, device.Mac, component, this, _resources, _args.DataDirectory);
+                            ? new ShellyCoverEntity(id, device.Mac, c, this, _resources, _args.DataDirectory)
+                            : new ShellyLightEntity(id, device.Mac, c, this, _resources, _args.DataDirectory);
                         managed.Add(new PlatformManagedDevice(cover ? DeviceUxCategory.Shade : DeviceUxCategory.Light,
                             ChildName(device, c.Kind, c.Id), "Shelly", device.Model, device.Mac + "/" + c.Key));
                     }
